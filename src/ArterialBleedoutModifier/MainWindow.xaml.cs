@@ -230,7 +230,9 @@ namespace ArterialBleedoutModifier
                     foreach (var zone in _arterialZones)
                     {
                         var chanceElement = zone.XmlElement.Element("BleedoutChanceIfEnabled");
-                        if (chanceElement != null)
+                        // The chance line is rewritten only when the percent differs from the
+                        // loaded one, so an untouched 0.255 is not rounded to 0.260000.
+                        if (chanceElement != null && zone.BleedoutChancePercent != DecimalToPercent((string)chanceElement.Attribute("value")))
                         {
                             // XML line info
                             var lineInfo = (IXmlLineInfo)chanceElement;
@@ -238,8 +240,7 @@ namespace ArterialBleedoutModifier
                             // that line and the value attribute lives on the same line.
                             int lineIndex = lineInfo.LineNumber - 1;
                             
-                            // The chance is always rewritten, even if unchanged, so a value like
-                            // 0.25 becomes 0.250000.
+                            // A changed chance is written with six decimals, e.g. 25 -> 0.250000.
                             string newDecimalVal = PercentToDecimal(zone.BleedoutChancePercent);
                             
                             // Replaces the first value="..." or value='...' on the line with
@@ -301,8 +302,8 @@ namespace ArterialBleedoutModifier
                 }
                 else
                 {
-                    // The value is inserted as raw text, not XML-escaped.
-                    newLine = $"{indent}<{elementName}>{targetVal}</{elementName}>";
+                    // The value is XML-escaped, so & < > keep the file well-formed.
+                    newLine = $"{indent}<{elementName}>{new XText(targetVal)}</{elementName}>";
                 }
                 lines[lineIndex] = newLine;
             }
